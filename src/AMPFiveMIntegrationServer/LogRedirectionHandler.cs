@@ -72,9 +72,8 @@ namespace AMPFiveMIntegrationServer
         void OnShutdownRequested()
         {
             Debug.WriteLine("Shutdown Requested...");
-            var message = "Server shutting down";
             foreach (var player in Players)
-                API.DropPlayer(player.Handle, message);
+                API.DropPlayer(player.Handle, "Server shutting down");
             Debug.WriteLine("Goodbye!");
             Environment.Exit(0);
         }
