@@ -94,7 +94,7 @@ namespace AMPFiveMIntegrationServer
             SendPacket($"[Player] {playerName} ({player.Identifiers["license"]}) joined from {player.EndPoint}");
         }
 
-        void OnChatMessage(string netID, string name, string message, string Guid)
+        void OnChatMessage(string netID, string name, string message, string guid)
         {
             SendPacket("[Chat] " + name + ": " + message);
         }
